@@ -1,0 +1,52 @@
+using EvriNor.tools;
+using System;
+using System.Diagnostics;
+using System.Windows;
+
+namespace EvriNor
+{
+    /// <summary>
+    /// Interaction logic for App.xaml
+    /// </summary>
+    public partial class App : Application
+    {
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        static extern void SetForegroundWindow(IntPtr hwnd);
+
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool ShowWindowAsync(IntPtr hWnd, int nCmdShow);
+        [System.Runtime.InteropServices.DllImport("User32.dll", EntryPoint = "FindWindow")]
+        private static extern IntPtr FindWindow(string lpClassName, string lpWindowName);
+
+        private const int SW_RESTORE = 1;
+
+        protected override void OnExit(ExitEventArgs e)
+        {
+            MyXHelper.Stop();
+            base.OnExit(e);
+        }
+
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            // Subscribed before base.OnStartup, which raises Startup, so App_Startup runs during
+            // this call.
+            Startup += App_Startup;
+
+            base.OnStartup(e);
+        }
+
+        private void App_Startup(object sender, StartupEventArgs e)
+        {
+            // The count includes this process, so more than one means another copy is already
+            // running; this one brings it forward and exits.
+            if (Process.GetProcessesByName(Process.GetCurrentProcess().ProcessName).Length > 1)
+            {
+                RaiseOtherProcess();
+                Application.Current.Shutdown();
+                return;
+            }
+
+            MyXHelper.Stop();
+        }
+    }
+}
