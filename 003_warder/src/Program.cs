@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using IxlaNia.http;
 
 namespace warder
 {
@@ -101,7 +102,14 @@ namespace warder
 
         static void clear_sys_setting()
         {
-
+            try
+            {
+                MyTools.CancelSystemProxy();
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.StackTrace);
+            }
         }
     }
 }

@@ -53,7 +53,7 @@ public class GetUrl
         this.reqParams = Newtonsoft.Json.JsonConvert.SerializeObject(d);
     }
 
-    public void HostAsyncRequest(int hostIndex)
+    public void HostAsyncRequest(int hostIndex = 0)
     {
         if (hostIndex >= HostArr.Length)
         {
@@ -279,7 +279,7 @@ public class GetUrl
 
         try
         {
-            var lookupOptions = new LookupClientOptions(IPAddress.Parse("114.114.114.114"), IPAddress.Parse("1.1.1.1"));
+            var lookupOptions = new LookupClientOptions(GetDnsServers());
             lookupOptions.Timeout = TimeSpan.FromSeconds(3);
             lookupOptions.Retries = 0;
             lookupOptions.UseCache = false;
@@ -315,6 +315,18 @@ public class GetUrl
         return hostArr;
     }
 
+
+    /// <summary>
+    /// The DNS servers of the "dns" setting: addr[:port], comma-separated, port 53 by default.
+    /// </summary>
+    private static IPEndPoint[] GetDnsServers()
+    {
+        var servers = AppConfigHelper.GetVal("dns", "114.114.114.114,1.1.1.1");
+        return servers.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Select(s => IPEndPoint.Parse(s))
+            .Select(ep => ep.Port == 0 ? new IPEndPoint(ep.Address, 53) : ep)
+            .ToArray();
+    }
 
     public static Dictionary<string, dynamic> BaseParams()
     {

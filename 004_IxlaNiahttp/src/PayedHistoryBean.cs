@@ -1,6 +1,6 @@
 using System;
 
-namespace EvriNor.tools
+namespace IxlaNia.http
 {
     /// <summary>
     /// Every field is a string, so dates and amounts stay exactly as received.

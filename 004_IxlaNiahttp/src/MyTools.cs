@@ -2,7 +2,7 @@ using Microsoft.Win32;
 using System;
 using System.Runtime.InteropServices;
 
-namespace EvriNor.tools
+namespace IxlaNia.http
 {
     public class MyTools
     {
