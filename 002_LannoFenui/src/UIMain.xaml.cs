@@ -362,7 +362,7 @@ namespace LannoFen.ui {
                             VirtualHelper.Stop();
                         }
                         else {
-                            AccelTools.CancelSystemProxy();
+                            MyTools.CancelSystemProxy();
                         }
 
                         V2rayHelper.Stop();
@@ -499,7 +499,7 @@ namespace LannoFen.ui {
                 if (AccelTools.IsDriver()) {
                     VirtualHelper.Start(5008, null);
                 } else {
-                    AccelTools.UpdateSystemProxy();
+                    MyTools.UpdateSystemProxy();
                 }
             })).Start();
             // The worker thread reports nothing back. The UI switches to connected after a fixed
@@ -534,12 +534,13 @@ namespace LannoFen.ui {
         private void Disconnect() {
             // The system proxy is always cleared. The helper processes are stopped only while
             // proxyState says a connection is up.
-            AccelTools.CancelSystemProxy();
+            MyTools.CancelSystemProxy();
             if (proxyState) {
                 new Thread(new ThreadStart(() => {
                     VirtualHelper.Stop();
                     V2rayHelper.Stop();
                 })).Start();
+                proxyState = false;
             }
 
             img_conn_state.Source = new BitmapImage(new Uri("pack://application:,,,/images/ic_conn_state1.png"));
