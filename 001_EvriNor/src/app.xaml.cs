@@ -38,15 +38,39 @@ namespace EvriNor
         private void App_Startup(object sender, StartupEventArgs e)
         {
             // The count includes this process, so more than one means another copy is already
-            // running; this one brings it forward and exits.
+            // running; this one brings it forward and exits at once, without OnExit, whose
+            // MyXHelper.Stop would clear the running copy's system proxy.
             if (Process.GetProcessesByName(Process.GetCurrentProcess().ProcessName).Length > 1)
             {
                 RaiseOtherProcess();
-                Application.Current.Shutdown();
+                Environment.Exit(0);
                 return;
             }
 
             MyXHelper.Stop();
+        }
+
+        /// <summary>
+        /// Brings the window of the copy already running forward. A main window hidden in the
+        /// tray is no process main window, so it is looked up by its title.
+        /// </summary>
+        private static void RaiseOtherProcess()
+        {
+            Process current = Process.GetCurrentProcess();
+            foreach (Process process in Process.GetProcessesByName(current.ProcessName))
+            {
+                if (process.Id != current.Id)
+                {
+                    IntPtr hWnd = process.MainWindowHandle;
+                    if (hWnd == IntPtr.Zero)
+                    {
+                        hWnd = FindWindow(null, "加速器");
+                    }
+                    ShowWindowAsync(hWnd, SW_RESTORE);
+                    SetForegroundWindow(hWnd);
+                    return;
+                }
+            }
         }
     }
 }

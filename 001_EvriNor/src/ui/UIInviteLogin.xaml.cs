@@ -132,6 +132,9 @@ namespace EvriNor.ui
             AccelTools.SetUser(result);
             if (AccelTools.User != null)
             {
+                // Saved as UILogin saves them, so the next start logs in with this account.
+                AppConfigHelper.SetVal("uname", AccelTools.Encrypt2String(AccelTools.User.Value<string>("username")));
+                AppConfigHelper.SetVal("upass", AccelTools.Encrypt2String(AccelTools.User.Value<string>("password")));
                 caller?.RefreshUserControls();
                 this.Close();
             }

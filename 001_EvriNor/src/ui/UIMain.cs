@@ -668,7 +668,7 @@ namespace EvriNor.ui
         private void Disconnect()
         {
             // The system proxy is cancelled on every call, even when not connected.
-            AccelTools.CancelSystemProxy();
+            MyTools.CancelSystemProxy();
             if (MyXHelper.isConnected)
             {
                 new Thread(() =>

@@ -137,6 +137,8 @@ namespace EvriNor.ui
             // This runs after SetUser in Success, so the value written here is not replaced by the
             // reloaded details.
             AccelTools.User["password"] = tb_password2.Password;
+            // The saved password follows, so the splash's AutoLogin does not send the old one.
+            IxlaNia.AppConfigHelper.SetVal("upass", AccelTools.Encrypt2String(tb_password2.Password));
             caller.RefreshUserControls();
             // Either result closes the dialog.
             if (MessageBox.Show(this, "密码修改成功，点击确定返回到主界面", "系统提升", MessageBoxButton.OK, MessageBoxImage.Information) == MessageBoxResult.OK)

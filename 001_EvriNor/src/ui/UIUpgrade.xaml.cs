@@ -64,8 +64,8 @@ namespace EvriNor.ui
             if (sender == btCancel)
             {
                 Close();
-                //显示登录界面
-                (Owner as UISplash).ShowLogin();
+                //从启动窗口打开时显示登录界面，从主界面打开时只关闭
+                (Owner as UISplash)?.ShowLogin();
             }
         }
 
