@@ -240,11 +240,9 @@ namespace LannoFen.ui
                 dict.Add("line_port", info?.LinePort);
                 dict.Add("line_name", info?.LineName);
                 // The stored form is encrypted JSON with line_id, line_ip, line_port and
-                // line_name. ShowLine and UIMain decrypt it, and line_id is also written
-                // unencrypted to the app config below.
+                // line_name. ShowLine and UIMain decrypt it.
                 string json = JsonConvert.SerializeObject(dict);
                 AppConfigHelper.SetVal("select_line", AccelTools.Encrypt2String(json));
-                AppConfigHelper.SetVal("line_id", info?.LineId);
             }
         }
     }
