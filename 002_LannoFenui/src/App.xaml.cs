@@ -28,7 +28,6 @@ namespace LannoFen
         /// </summary>
         private void ShowFirstWindow()
         {
-            new GetPay().HostAsyncRequest();
             AccelTools.SetUser();
             Dispatcher.BeginInvoke(() =>
             {

@@ -408,7 +408,7 @@ namespace LannoFen.ui {
 
         private void BeginConnect() {
             // When User is null the comparison is false, so this check does not stop the connect.
-            if (AccelTools.User?.Value<int>("left_time") == 0) {
+            if (AccelTools.User?.Value<long>("left_time") == 0) {
                 bt_conn.IsEnabled = true;
                 ResetConnNormalState();
                 System.Windows.MessageBox.Show(this, "您的账号已过期，请充值后使用。", "系统提示", MessageBoxButton.OK, MessageBoxImage.Information);
