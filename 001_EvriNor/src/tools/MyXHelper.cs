@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -168,8 +169,9 @@ namespace EvriNor.tools
             // registry directly.
             if (Environment.OSVersion.Version.ToString().StartsWith("6."))
             {
-                // The helper is looked up in the current directory, not in __working_dir__.
-                String currenDir = System.IO.Directory.GetCurrentDirectory();
+                // The helper is looked up in __working_dir__, the program's folder, whatever the
+                // current directory is.
+                String currenDir = __working_dir__;
                 String pstrPath = currenDir + "\\Win7Proxy.exe";
                 ProcessStartInfo psi = new ProcessStartInfo()
                 {
@@ -184,7 +186,12 @@ namespace EvriNor.tools
                 // Disposing the Process does not wait for the helper to exit.
                 using (Process process = new Process()) {
                     process.StartInfo = psi;
-                    process.Start();
+                    try {
+                        process.Start();
+                    } catch (Win32Exception ex) {
+                        // A missing helper or a declined elevation prompt leaves the proxy as it was.
+                        LogHelper.WriteLog("系统代理设置失败:" + ex.Message);
+                    }
                 }
             }
             else
@@ -198,7 +205,7 @@ namespace EvriNor.tools
             // This mirrors UpdateSystemProxy but uses Win7UNProxy.exe.
             if (Environment.OSVersion.Version.ToString().StartsWith("6."))
             {
-                String currenDir = System.IO.Directory.GetCurrentDirectory();
+                String currenDir = __working_dir__;
                 String pstrPath = currenDir + "\\Win7UNProxy.exe";
                 ProcessStartInfo psi = new ProcessStartInfo()
                 {
@@ -212,7 +219,12 @@ namespace EvriNor.tools
                 };
                 using (Process process = new Process()) {
                     process.StartInfo = psi;
-                    process.Start();
+                    try {
+                        process.Start();
+                    } catch (Win32Exception ex) {
+                        // A missing helper or a declined elevation prompt leaves the proxy as it was.
+                        LogHelper.WriteLog("系统代理设置失败:" + ex.Message);
+                    }
                 }
             }
             else

@@ -717,12 +717,12 @@ namespace EvriNor.ui
                 if (serverData != null && serverData.Length > 0)
                 {
                     JObject cfg = JObject.Parse(AccelTools.DecryptResult(serverData)).Value<JObject>("config");
-                    // The default is 3 minutes. The server value is in seconds, e.g. 180 gives
-                    // 180000 ms.
+                    // The default is 3 minutes, also when config has no user_info_interval. The
+                    // server value is in seconds, e.g. 180 gives 180000 ms.
                     var interval = 3 * 60 * 1000; //默认3分钟当前用户信息
                     if (cfg != null)
                     {
-                        interval = cfg.Value<int>("user_info_interval") * 1000;
+                        interval = cfg.Value<int?>("user_info_interval") * 1000 ?? interval;
                     }
                     taskTimer = new System.Timers.Timer
                     {
@@ -912,6 +912,8 @@ namespace EvriNor.ui
                     {
                         JObject user = array[i].Value<JObject>();
                         var title = user.Value<string>("title");
+                        // A line with an empty ip_list is skipped, so the scan goes on.
+                        if (!(user.Value<JArray>("ip_list")?.Count > 0)) continue;
                         // With no saved line id, only lines whose title contains 香港 are collected,
                         // and the choice among them is made after the loop.
                         if (user_line_id == "")

@@ -127,13 +127,14 @@ namespace EvriNor.ui
                         molecule = bytesRead + molecule;
                         localStream.Write(bytes, 0, bytesRead);
                         bytesRead = httpResStream.Read(bytes, 0, bytes.Length);
-                        //定时的返回当前进度
+                        //定时的返回当前进度；大小未知(-1)时不报，100 在文件关闭后才报
                         progress = (float)molecule / (float)denominator * 100;
-                        req.DownAction((int)denominator, (int)progress);
+                        if (bytesRead > 0 && denominator > 0) req.DownAction((int)denominator, (int)progress);
                     }
                     localStream.Close();
                     httpResStream.Close();
                 }
+                req.DownAction((int)molecule, 100);
             }
             catch (Exception)
             {
@@ -174,7 +175,7 @@ namespace EvriNor.ui
                 for (int i = 0; i < prs.Length; i++)
                 {
                     Process pr = prs[i];
-                    if (pr.ProcessName.StartsWith("EvriNor"))
+                    if (pr.Id == Environment.ProcessId)
                     {
                         this.Dispatcher.BeginInvoke(new Action(() =>
                         {
