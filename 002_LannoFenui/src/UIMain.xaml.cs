@@ -150,8 +150,9 @@ namespace LannoFen.ui {
                 UILogin uiLogin = new UILogin();
                 System.Windows.Application.Current.MainWindow = uiLogin;
                 uiLogin.Show();
-                // The tray icon is disposed before Close so it does not stay in the notification
-                // area after the window is gone.
+                // A live connection is ended first, as on quit. The tray icon is disposed before
+                // Close so it does not stay in the notification area after the window is gone.
+                Disconnect();
                 notifyIcon.Dispose();
                 Close();
             }
@@ -472,7 +473,7 @@ namespace LannoFen.ui {
                         FGTools.AddException(path);
                     }
 
-                    if (!FGTools.ExceptionExists(path) && FireWall.FireWallTools.CheckNotificationIsOpen()) {
+                    if (!FGTools.ExceptionExists(path) && !FireWall.FireWallTools.CheckNotificationIsOpen()) {
                         if (System.Windows.MessageBox.Show(this,
                             "检测到您系统的防火墙通知未开启，请按以下步骤操作\n1.请点击【确定】开启防火墙通知\n2.进入防火墙界面后点击左侧【更改通知设置】\n3.勾选【防火墙阻止新应用时通知我】即可",
                             "系统提示!", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK) ==
@@ -544,7 +545,7 @@ namespace LannoFen.ui {
             }
 
             img_conn_state.Source = new BitmapImage(new Uri("pack://application:,,,/images/ic_conn_state1.png"));
-            lab_conn_state.Content = "点击连接";
+            ResetConnNormalState();
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e) {
@@ -568,11 +569,11 @@ namespace LannoFen.ui {
                 if (configJson != null && configJson.Length > 0) {
                     JObject jObject = JObject.Parse(AccelTools.DecryptResult(configJson));
                     var obj = jObject.Value<JObject>("config");
-                    // The default interval is 3 min = 180000 ms. The config gives seconds, so
-                    // user_info_interval 60 becomes 60000 ms.
+                    // The default interval is 3 min = 180000 ms, also when config has no
+                    // user_info_interval. The config gives seconds, so 60 becomes 60000 ms.
                     var interval = 3 * 60 * 1000;
                     if (obj != null) {
-                        interval = obj.Value<int>("user_info_interval") * 1000;
+                        interval = obj.Value<int?>("user_info_interval") * 1000 ?? interval;
                     }
 
                     // Timer.Interval must be greater than zero. A configured value of 0 or less

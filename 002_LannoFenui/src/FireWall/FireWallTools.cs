@@ -6,7 +6,7 @@ namespace LannoFen.FireWall
     public class FireWallTools
     {
         /// <summary>
-        /// True when the firewall of the current profile is on and does not notify the user about
+        /// False when the firewall of the current profile is on and does not notify the user about
         /// blocked programs, that is when the user has to turn the notification on.
         /// </summary>
         public static bool CheckNotificationIsOpen()
@@ -26,7 +26,7 @@ namespace LannoFen.FireWall
                     notifyOff = words[1] == "Disable";
                 }
             }
-            return stateOn && notifyOff;
+            return !(stateOn && notifyOff);
         }
 
         public static void OpenFirewallSettings()

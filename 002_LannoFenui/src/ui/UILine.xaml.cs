@@ -120,8 +120,7 @@ namespace LannoFen.ui
                 }
                 catch (Exception e)
                 {
-                    // Parse errors from ShowLine land here, such as an entry with an empty
-                    // ip_list.
+                    // Parse errors from ShowLine land here.
                     MessageBox.Show(this, "线路加载异常，请返回重试:\n" + e.ToString(), "加载错误!", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             });
@@ -147,9 +146,12 @@ namespace LannoFen.ui
             Random rd = new Random();
             JArray jArray = JArray.Parse(source);
             List<LineInfo> lines = new List<LineInfo>();
+            curLineIndex = -1;
             for (int i = 0; i < jArray.Count; i++)
             {
                 JObject jObj = jArray[i].Value<JObject>();
+                // A line with an empty ip_list is left out; the other lines are still shown.
+                if (!(jObj.Value<JArray>("ip_list")?.Count > 0)) continue;
                 // Only the first ip_list entry is used, and its ip and port become the line's
                 // address.
                 JObject IPLists = jObj.Value<JArray>("ip_list")[0].Value<JObject>();
@@ -167,13 +169,13 @@ namespace LannoFen.ui
                 // title or address changes.
                 if (selInfo != null && selInfo.ContainsKey("line_id") && selInfo["line_id"].Equals(jObj.Value<string>("id")))
                 {
-                    curLineIndex = i;
+                    curLineIndex = lines.Count;
                 }
                 lines.Add(info);
             }
             LineInfoList.ItemsSource = lines;
-            // curLineIndex is not reset before the loop, so this range check keeps an index left
-            // from an earlier, longer list from overrunning this one.
+            // curLineIndex is reset before the loop, so it is -1 when the stored line is not in
+            // this list.
             if (curLineIndex >= 0 && curLineIndex < lines.Count)
             {
                 LineInfoList.SelectedIndex = curLineIndex;
@@ -184,6 +186,11 @@ namespace LannoFen.ui
 
         private void LineInfoList_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
+            // The same state that SelectItemLineClick refuses keeps the stored line here too.
+            if (caller.bt_conn.IsEnabled == false || caller.proxyState)
+            {
+                return;
+            }
             SelectLine_Click();
             this.Close();
         }
@@ -233,6 +240,7 @@ namespace LannoFen.ui
             if (LineInfoList.SelectedIndex >= 0)
             {
                 LineInfo info = LineInfoList.SelectedItem as LineInfo;
+                curLineIndex = LineInfoList.SelectedIndex;
 
                 Dictionary<string, string> dict = new Dictionary<string, string>();
                 dict.Add("line_id", info?.LineId);
