@@ -18,7 +18,7 @@ namespace IxlaNia.http
         public static void CancelSystemProxy()
         {
             // If the Internet Settings key cannot be opened, nothing is changed.
-            RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings", true);
+            using RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings", true);
             if (registryKey == null)
             {
                 return;
@@ -35,7 +35,7 @@ namespace IxlaNia.http
 
         public static void UpdateSystemProxy()
         {
-            RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings", true);
+            using RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings", true);
             if (registryKey == null)
             {
                 return;
@@ -43,7 +43,7 @@ namespace IxlaNia.http
             registryKey.SetValue("ProxyEnable", 1);
             string ProxyServer = "http://127.0.0.1:20085";
             // Hosts matching these prefixes bypass the proxy and connect directly.
-            string NoProxy = "<local>;localhost;127.*;10.*;172.16.*;172.17.*;172.18.*;172.19.*;172.20.*;172.21.*;172.22.*;172.23.*;172.24.*;172.25.*;172.26.*;172.27.*;172.28.*;172.29.*;172.30.*;172.31.*;172.32.*;192.168.*";
+            string NoProxy = "<local>;localhost;127.*;10.*;172.16.*;172.17.*;172.18.*;172.19.*;172.20.*;172.21.*;172.22.*;172.23.*;172.24.*;172.25.*;172.26.*;172.27.*;172.28.*;172.29.*;172.30.*;172.31.*;192.168.*";
             registryKey.SetValue("ProxyServer", ProxyServer);
             registryKey.SetValue("ProxyOverride", NoProxy);
             registryKey.DeleteValue("AutoConfigURL", false);
