@@ -38,6 +38,7 @@ namespace warder
                 // every 500 ms.
                 if (ps != null && !ps.HasExited)
                 {
+                    ps.Dispose();
                     Thread.Sleep(500);
                     continue;
                 }
@@ -70,9 +71,9 @@ namespace warder
                             p.Kill();
                             p.WaitForExit(1000);
                         }
-
-                        p.Dispose();
                     }
+
+                    p.Dispose();
                 }
 
                 //vl_eth.exe
@@ -88,9 +89,9 @@ namespace warder
                             p.Kill();
                             p.WaitForExit(1000);
                         }
-
-                        p.Dispose();
                     }
+
+                    p.Dispose();
                 }
 
             }
