@@ -6,9 +6,9 @@ using System.Net;
 
 namespace EvriNor.ui
 {
-    public partial class UICheckSate : Window
+    public partial class UICheckState : Window
     {
-        public UICheckSate()
+        public UICheckState()
         {
             InitializeComponent();
         }
@@ -33,7 +33,7 @@ namespace EvriNor.ui
             }
         }
 
-        private async void YouTuBe_Click(object sender, RoutedEventArgs e)
+        private async void YouTube_Click(object sender, RoutedEventArgs e)
         {
             
             Process.Start(new ProcessStartInfo("https://www.youtube.com") { UseShellExecute = true });

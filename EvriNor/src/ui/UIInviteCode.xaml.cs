@@ -15,10 +15,10 @@ namespace EvriNor.ui
         /// reports each request by its key to Success or Failure.
         /// </summary>
         private UIMain caller = null;
-        public UIInviteCode(UIMain speed)
+        public UIInviteCode(UIMain _caller)
         {
             InitializeComponent();
-            caller = speed;
+            caller = _caller;
         }
         private void HideLoading()
         {
@@ -40,7 +40,7 @@ namespace EvriNor.ui
         /// <summary>
         /// The placeholder comes back only if the box is left empty.
         /// </summary>
-        private void TextBoxLostFouce(object sender, EventArgs e)
+        private void TextBoxLostFocus(object sender, EventArgs e)
         {
             border1.BorderBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#35496f"));
             if (string.IsNullOrEmpty(tb_code.Text))

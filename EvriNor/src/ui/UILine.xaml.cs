@@ -25,10 +25,10 @@ namespace EvriNor.ui
         /// used to put the highlight back when a switch is refused.
         /// </summary>
         private int curLineIndex = -1;
-        public UILine(UIMain speed)
+        public UILine(UIMain _caller)
         {
             InitializeComponent();
-            caller = speed;
+            caller = _caller;
             // A centre of 10,10 is half of the 20x20 loading image, so it spins in place, one turn
             // every three seconds.
             RotateTransform logoTransform = new RotateTransform()

@@ -424,7 +424,7 @@ namespace EvriNor.ui
                 return;
             }
 
-            var uiCheck = new UICheckSate() { Owner = this };
+            var uiCheck = new UICheckState() { Owner = this };
             uiCheck.ShowDialog();
         }
         private void Copy_Click(object sender, RoutedEventArgs e)
@@ -731,7 +731,7 @@ namespace EvriNor.ui
                     };
                     // System.Timers.Timer raises Elapsed on a thread-pool thread. GetUserInfo only
                     // starts a request, and results reach the controls through the Dispatcher.
-                    taskTimer.Elapsed += new System.Timers.ElapsedEventHandler(Time_Elapsed1);
+                    taskTimer.Elapsed += new System.Timers.ElapsedEventHandler(Time_Elapsed);
                 }
             }
             catch (Exception ex)
@@ -744,7 +744,7 @@ namespace EvriNor.ui
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void Time_Elapsed1(object sender, System.Timers.ElapsedEventArgs e)
+        private void Time_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             GetUserInfo();
         }

@@ -19,10 +19,10 @@ namespace EvriNor.ui
         /// Password change dialog. GGBHttp reports each request by its key to Success or Failure.
         /// </summary>
         private UIMain caller = null;
-        public UIPassword(UIMain speed)
+        public UIPassword(UIMain _caller)
         {
             InitializeComponent();
-            caller = speed;
+            caller = _caller;
 
         }
         private void HideLoading()
@@ -67,7 +67,7 @@ namespace EvriNor.ui
         /// <summary>
         /// The placeholder comes back only if the box being left is still empty.
         /// </summary>
-        private void TextBoxLostFouce(object sender, EventArgs e)
+        private void TextBoxLostFocus(object sender, EventArgs e)
         {
             if (sender == tb_password1 && string.IsNullOrEmpty(tb_password1.Password))
             {

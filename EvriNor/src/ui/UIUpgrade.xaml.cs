@@ -79,7 +79,7 @@ namespace EvriNor.ui
         {
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(upgradeInfo.UpUrl);
             model.Req = req;
-            req.BeginGetResponse(AsyncCompleate, model);
+            req.BeginGetResponse(AsyncComplete, model);
         }
         //filename:本地的文件名  action:每下载一次的Action  int,文件大小  int:下载进度
         public void DownloadFileData(string filename, Action<int, int> action)
@@ -90,7 +90,7 @@ namespace EvriNor.ui
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(upgradeInfo.UpUrl);
                 DownloadModel model = new DownloadModel() { FileName = filename, DownAction = action };
                 model.Req = req;
-                req.BeginGetResponse(AsyncCompleate, model);
+                req.BeginGetResponse(AsyncComplete, model);
             }
             catch (Exception)
             {
@@ -107,7 +107,7 @@ namespace EvriNor.ui
         /// 异步下载完成
         /// </summary>
         /// <param name="asyncResult"></param>
-        private  void AsyncCompleate(IAsyncResult asyncResult)
+        private  void AsyncComplete(IAsyncResult asyncResult)
         {
             DownloadModel req = (DownloadModel)asyncResult.AsyncState;
             try

@@ -16,10 +16,10 @@ namespace LannoFen.ui
         /// by its key to Success or Failure.
         /// </summary>
         private UIMain caller = null;
-        public UIBind(UIMain speed)
+        public UIBind(UIMain _caller)
         {
             InitializeComponent();
-            caller = speed;
+            caller = _caller;
         }
         private void HideLoading()
         {
@@ -54,7 +54,7 @@ namespace LannoFen.ui
         /// <summary>
         /// The placeholder comes back only if the box being left is still empty.
         /// </summary>
-        private void TextBoxLostFouce(object sender, EventArgs e)
+        private void TextBoxLostFocus(object sender, EventArgs e)
         {
             if (sender == tb_account && string.IsNullOrEmpty(tb_account.Text))
             {

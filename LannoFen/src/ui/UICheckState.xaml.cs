@@ -4,9 +4,9 @@ using System.Diagnostics;
 
 namespace LannoFen.ui
 {
-    public partial class UICheckSate : Window
+    public partial class UICheckState : Window
     {
-        public UICheckSate()
+        public UICheckState()
         {
             InitializeComponent();
         }
@@ -25,7 +25,7 @@ namespace LannoFen.ui
             }
         }
 
-        private void YouTuBe_Click(object sender, RoutedEventArgs e)
+        private void YouTube_Click(object sender, RoutedEventArgs e)
         {
             
             Process.Start(new ProcessStartInfo("https://www.youtube.com") { UseShellExecute = true });

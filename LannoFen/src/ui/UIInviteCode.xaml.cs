@@ -16,10 +16,10 @@ namespace LannoFen.ui
         /// reports each request by its key to Success or Failure.
         /// </summary>
         private UIMain caller = null;
-        public UIInviteCode(UIMain speed)
+        public UIInviteCode(UIMain _caller)
         {
             InitializeComponent();
-            caller = speed;
+            caller = _caller;
         }
         private void HideLoading()
         {
@@ -41,7 +41,7 @@ namespace LannoFen.ui
         /// <summary>
         /// The placeholder comes back only if the box is left empty.
         /// </summary>
-        private void TextBoxLostFouce(object sender, EventArgs e)
+        private void TextBoxLostFocus(object sender, EventArgs e)
         {
             border1.BorderBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#D8D8D8"));
             if (string.IsNullOrEmpty(tb_code.Text))

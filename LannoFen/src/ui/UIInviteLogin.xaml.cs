@@ -37,7 +37,7 @@ namespace LannoFen.ui
             if (sender == tb_account)
             {
                 // The placeholder is stored in Text itself, so this literal must stay identical to
-                // the XAML default, TextBoxLostFouce and CheckInput.
+                // the XAML default, TextBoxLostFocus and CheckInput.
                 if (tb_account.Text.Equals("请输入手机号码"))
                 {
                     tb_account.Text = "";
@@ -57,7 +57,7 @@ namespace LannoFen.ui
         /// The hint comes back only when the field was left empty, so typed input is never
         /// overwritten.
         /// </summary>
-        private void TextBoxLostFouce(object sender, EventArgs e)
+        private void TextBoxLostFocus(object sender, EventArgs e)
         {
             if (sender == tb_account)
             {

@@ -205,7 +205,7 @@ namespace LannoFen.ui {
             if (proxyState == false) {
                 System.Windows.MessageBox.Show(this, "请连接线路后再开始测试", "系统提示!", MessageBoxButton.OK, MessageBoxImage.Warning);
             } else {
-                new UICheckSate() {Owner = this}.ShowDialog();
+                new UICheckState() {Owner = this}.ShowDialog();
             }
         }
         
@@ -584,14 +584,14 @@ namespace LannoFen.ui {
                     taskTimer.Interval = interval;
                     // Elapsed fires on a thread-pool thread. GetUserInfo only starts a request,
                     // and the UI work in Success and Failure is marshalled through Dispatcher.
-                    taskTimer.Elapsed += new ElapsedEventHandler(Time_Elapsed1);
+                    taskTimer.Elapsed += new ElapsedEventHandler(Time_Elapsed);
                 }
             }
             catch (Exception) {
             }
         }
 
-        private void Time_Elapsed1(object sender, ElapsedEventArgs e) {
+        private void Time_Elapsed(object sender, ElapsedEventArgs e) {
             GetUserInfo();
         }
         

@@ -12,10 +12,10 @@ namespace LannoFen.ui
         /// and the caller re-reads them when this dialog closes.
         /// </summary>
         private UIMain caller = null;
-        public UIMode(UIMain speed)
+        public UIMode(UIMain _caller)
         {
             InitializeComponent();
-            caller = speed;
+            caller = _caller;
         }
         private void Mode_Click(object sender, RoutedEventArgs e)
         {
