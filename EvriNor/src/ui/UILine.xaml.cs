@@ -140,7 +140,7 @@ namespace EvriNor.ui
 
                 }
             }
-            Random rd = new Random();
+            Random random = new Random();
             JArray jArray = JArray.Parse(source);
             List<LineInfo> lines = new List<LineInfo>();
             curLineIndex = -1;
@@ -151,15 +151,15 @@ namespace EvriNor.ui
                 if (!(jObj.Value<JArray>("ip_list")?.Count > 0)) continue;
                 // Only the first ip_list entry is used, and its ip and port become the line's
                 // address.
-                JObject IPLists = jObj.Value<JArray>("ip_list")[0].Value<JObject>();
+                JObject ipItem = jObj.Value<JArray>("ip_list")[0].Value<JObject>();
                 // Next(12, 22) excludes 22, so the label runs from "延时 12.0ms" to "延时 21.0ms".
-                int rd_i = rd.Next(12, 22);
+                int delay = random.Next(12, 22);
                 LineInfo info = new LineInfo()
                 {
-                    LineDelay = "延时 " + rd_i + ".0ms",
-                    LineIp = IPLists.Value<string>("ip"),
+                    LineDelay = "延时 " + delay + ".0ms",
+                    LineIp = ipItem.Value<string>("ip"),
                     LineName = jObj.Value<string>("title"),
-                    LinePort = IPLists.Value<string>("port"),
+                    LinePort = ipItem.Value<string>("port"),
                     LineId = jObj.Value<string>("id")
                 };
                 // Lines are matched only by id, so a stored choice still finds its line if the

@@ -34,7 +34,7 @@ namespace LannoFen.ui
             if (sender == bt_mode_browser)
             {
                 IxlaNia.AppConfigHelper.SetVal("isDriver", "0");
-                ResetMode1(img_mode_browser);
+                ResetDriverMode(img_mode_browser);
             }
             if (sender == bt_mode_driver)
             {
@@ -46,30 +46,30 @@ namespace LannoFen.ui
                     return;
                 }
                 IxlaNia.AppConfigHelper.SetVal("isDriver", "1");
-                ResetMode1(img_mode_driver);
+                ResetDriverMode(img_mode_driver);
             }
             if (sender == bt_mode_global)
             {
                 IxlaNia.AppConfigHelper.SetVal("isGlobal", "1");
-                ResetMode2(img_mode_global);
+                ResetGlobalMode(img_mode_global);
             }
             if (sender == bt_mode_part)
             {
                 IxlaNia.AppConfigHelper.SetVal("isGlobal", "0");
-                ResetMode2(img_mode_part);
+                ResetGlobalMode(img_mode_part);
             }
         }
         /// <summary>
         /// Each Reset method owns one pair of radio images. It clears both and then marks the
         /// target, so exactly one of the pair shows as selected.
         /// </summary>
-        private void ResetMode1(Image target)
+        private void ResetDriverMode(Image target)
         {
             img_mode_browser.Source = new BitmapImage(new Uri("pack://application:,,,/images/ic_radio_nor.png"));
             img_mode_driver.Source = new BitmapImage(new Uri("pack://application:,,,/images/ic_radio_nor.png"));
             target.Source = new BitmapImage(new Uri("pack://application:,,,/images/ic_radio_sel.png"));
         }
-        private void ResetMode2(Image target)
+        private void ResetGlobalMode(Image target)
         {
             img_mode_global.Source = new BitmapImage(new Uri("pack://application:,,,/images/ic_radio_nor.png"));
             img_mode_part.Source = new BitmapImage(new Uri("pack://application:,,,/images/ic_radio_nor.png"));
@@ -83,19 +83,19 @@ namespace LannoFen.ui
         {
             if (IxlaNia.http.AccelTools.IsGlobal())
             {
-                ResetMode2(img_mode_global);
+                ResetGlobalMode(img_mode_global);
             }
             else
             {
-                ResetMode2(img_mode_part);
+                ResetGlobalMode(img_mode_part);
             }
             if (IxlaNia.http.AccelTools.IsDriver())
             {
-                ResetMode1(img_mode_driver);
+                ResetDriverMode(img_mode_driver);
             }
             else
             {
-                ResetMode1(img_mode_browser);
+                ResetDriverMode(img_mode_browser);
             }
         }
 
