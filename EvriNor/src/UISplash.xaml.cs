@@ -53,16 +53,15 @@ namespace EvriNor
                 return;
             }
 
-            string infna = AccelTools.DecryptResult(AppConfigHelper.GetVal("uname", ""));
+            string userName = AccelTools.DecryptResult(AppConfigHelper.GetVal("uname", ""));
             // The stored password is sent only when the stored name decrypts to a valid phone
             // number; otherwise login is requested with no parameters.
-            if (AccelTools.IsValidChinesePhoneNumber(infna))
+            if (AccelTools.IsValidChinesePhoneNumber(userName))
             {//自动登录
-                string infpa = AppConfigHelper.GetVal("upass", "");
                 var param = new Dictionary<string, object>()
                     {
-                        { "username",infna },
-                        { "password",AccelTools.DecryptResult(infpa) },
+                        { "username",userName },
+                        { "password",AccelTools.DecryptResult(AppConfigHelper.GetVal("upass", "")) },
                     };
                 new GGBHttp("login", MyConfig.APP_BRAND, MyConfig.APP_CHANNEL, MyConfig.APP_VERSION_CODE, param, this).HostAsyncRequest();
             }
@@ -184,8 +183,8 @@ namespace EvriNor
                 {
                     Dispatcher.BeginInvoke(() =>
                     {
-                        var result1 = MessageBox.Show(this, "获取服务器地址错误.\n请检查您的网络设置", "接口获取失败!", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK);
-                        if (result1 == MessageBoxResult.OK)
+                        var result = MessageBox.Show(this, "获取服务器地址错误.\n请检查您的网络设置", "接口获取失败!", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK);
+                        if (result == MessageBoxResult.OK)
                         {
                             Environment.Exit(0);
                         }

@@ -18,7 +18,7 @@ namespace EvriNor
         [System.Runtime.InteropServices.DllImport("User32.dll", EntryPoint = "FindWindow")]
         private static extern IntPtr FindWindow(string lpClassName, string lpWindowName);
 
-        private const int SW_RESTORE = 1;
+        private const int SW_SHOWNORMAL = 1;
 
         protected override void OnExit(ExitEventArgs e)
         {
@@ -66,7 +66,7 @@ namespace EvriNor
                     {
                         hWnd = FindWindow(null, "加速器");
                     }
-                    ShowWindowAsync(hWnd, SW_RESTORE);
+                    ShowWindowAsync(hWnd, SW_SHOWNORMAL);
                     SetForegroundWindow(hWnd);
                     return;
                 }

@@ -71,7 +71,7 @@ namespace EvriNor.tools
         /// Defaults to the folder of the executable and can be replaced by SetWorkingDir. It is
         /// passed to SetV2Env and StartSingBox.
         /// </summary>
-        static String __working_dir__= Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+        static String workingDir= Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
         public static  void Start(String ip, int port, String uuid,bool isDriver)
         {
             // With an empty address or id nothing happens, and a running tunnel keeps running. A
@@ -89,11 +89,11 @@ namespace EvriNor.tools
             vmess.net = "tcp";
             vmess.path = "";
             vmess.aid = "0";
-            String vmss = "";
+            String vmessUrl = "";
             try
             {
                 String vmessStr = JsonSerializer.Serialize(vmess);
-                vmss = "vmess://" + Convert.ToBase64String(Encoding.UTF8.GetBytes(vmessStr));
+                vmessUrl = "vmess://" + Convert.ToBase64String(Encoding.UTF8.GetBytes(vmessStr));
             }
             catch (Exception)
             {
@@ -108,7 +108,7 @@ namespace EvriNor.tools
                 config = cn_vmess;
                 // The split rules rely on geosite and geoip lists. SetV2Env receives the working
                 // directory as geoip_dir.
-                SetV2Env(__working_dir__);
+                SetV2Env(workingDir);
             }
 
             try
@@ -124,20 +124,20 @@ namespace EvriNor.tools
             }
             // Stopping first also turns off driver mode and the system proxy before the new tunnel
             // starts.
-            if (MyXHelper.isConnected)
+            if (isConnected)
             {
                 Stop();
             }
             // Any return other than 1 counts as a failure and is logged as the error code.
-            int i = StartVPN(config, vmss);
-            MyXHelper.isConnected = i == 1;
-            if (MyXHelper.isConnected)
+            int i = StartVPN(config, vmessUrl);
+            isConnected = i == 1;
+            if (isConnected)
             {
                 if(isDriver)
                 {
                     // The driver config is global.json or ai.json, depending on the global flag.
                     // In this mode the system proxy is not touched.
-                    StartSingBox(AccelTools.IsGlobal() ? "global.json" : "ai.json", ip ,__working_dir__);
+                    StartSingBox(AccelTools.IsGlobal() ? "global.json" : "ai.json", ip ,workingDir);
                 }else{
                     UpdateSystemProxy();
                 }
@@ -154,13 +154,13 @@ namespace EvriNor.tools
             // if nothing was running.
             StopSingBox();
             CancelSystemProxy();
-            MyXHelper.isConnected = false;
+            isConnected = false;
             StopVPN();
         }
 
-        public static void SetWorkingDir(String working_dir)
+        public static void SetWorkingDir(String dir)
         {
-            __working_dir__=working_dir;
+            workingDir=dir;
 
         }
         private static void UpdateSystemProxy()
@@ -169,15 +169,13 @@ namespace EvriNor.tools
             // registry directly.
             if (Environment.OSVersion.Version.ToString().StartsWith("6."))
             {
-                // The helper is looked up in __working_dir__, the program's folder, whatever the
+                // The helper is looked up in workingDir, the program's folder, whatever the
                 // current directory is.
-                String currenDir = __working_dir__;
-                String pstrPath = currenDir + "\\Win7Proxy.exe";
                 ProcessStartInfo psi = new ProcessStartInfo()
                 {
-                    FileName = pstrPath,
+                    FileName = workingDir + "\\Win7Proxy.exe",
                     Arguments = "",
-                    WorkingDirectory = currenDir,
+                    WorkingDirectory = workingDir,
                     UseShellExecute = true,
                     CreateNoWindow = true,//不创建窗口
                     WindowStyle = ProcessWindowStyle.Hidden,
@@ -205,13 +203,11 @@ namespace EvriNor.tools
             // This mirrors UpdateSystemProxy but uses Win7UNProxy.exe.
             if (Environment.OSVersion.Version.ToString().StartsWith("6."))
             {
-                String currenDir = __working_dir__;
-                String pstrPath = currenDir + "\\Win7UNProxy.exe";
                 ProcessStartInfo psi = new ProcessStartInfo()
                 {
-                    FileName = pstrPath,
+                    FileName = workingDir + "\\Win7UNProxy.exe",
                     Arguments = "",
-                    WorkingDirectory = currenDir,
+                    WorkingDirectory = workingDir,
                     UseShellExecute = true,
                     CreateNoWindow = true,//不创建窗口
                     WindowStyle = ProcessWindowStyle.Hidden,

@@ -361,9 +361,9 @@ namespace EvriNor.ui
                     // The whole key=value string becomes one Base64 token after '?'.
                     // Encoding.Default is UTF-8 on .NET 6, so the Chinese keys are encoded as
                     // UTF-8.
-                    var customStr2 = System.Convert.ToBase64String(Encoding.Default.GetBytes(sbCustom.ToString()));
+                    var customBase64 = System.Convert.ToBase64String(Encoding.Default.GetBytes(sbCustom.ToString()));
 
-                    var processStartInfo = new ProcessStartInfo(url + "?" + customStr2) { UseShellExecute = true };
+                    var processStartInfo = new ProcessStartInfo(url + "?" + customBase64) { UseShellExecute = true };
                     Process.Start(processStartInfo);
                 }
             }
@@ -446,8 +446,8 @@ namespace EvriNor.ui
 
         private void Password_Click(object sender, RoutedEventArgs e)
         {
-            UIPassword uiBind = new UIPassword(this) { Owner = this };
-            uiBind.ShowDialog();
+            UIPassword uiPassword = new UIPassword(this) { Owner = this };
+            uiPassword.ShowDialog();
         }
 
         private void LineClick(object sender, RoutedEventArgs e)
@@ -475,13 +475,13 @@ namespace EvriNor.ui
                 }
                 if (!string.IsNullOrEmpty(url))
                 {
-                    var user = AccelTools.User.Value<string>("token");
+                    var token = AccelTools.User.Value<string>("token");
                     // Base64 characters = + / are remapped so the token survives in the query
                     // string, e.g. "ab+c/d==" becomes "ab-c_d@@".
-                    user = user.Replace("=", "@")
+                    token = token.Replace("=", "@")
                         .Replace("+", "-")
                         .Replace("/", "_");
-                    var uri = String.Format("?t={0}&b={1}&type=1&channel={2}&rid={3}", user, MyConfig.APP_BRAND, MyConfig.APP_CHANNEL, reqId);
+                    var uri = String.Format("?t={0}&b={1}&type=1&channel={2}&rid={3}", token, MyConfig.APP_BRAND, MyConfig.APP_CHANNEL, reqId);
                     var processStartInfo = new ProcessStartInfo(url + uri) { UseShellExecute = true };
                     Process.Start(processStartInfo);
                     ShowPayDialog();
@@ -497,10 +497,10 @@ namespace EvriNor.ui
             // 180,89,222 is #B459DE and 216,216,216 is #D8D8D8, the selected and normal tab
             // colours set in the XAML.
             Color purpleColor = Color.FromRgb(180, 89, 222);
-            Color blackColor = Color.FromRgb(216, 216, 216);
+            Color grayColor = Color.FromRgb(216, 216, 216);
 
             iv_tab3.Source = new BitmapImage(new Uri("pack://application:,,,/images/ic_tab3_nor.png"));
-            lab_tab3.Foreground = new SolidColorBrush(blackColor);
+            lab_tab3.Foreground = new SolidColorBrush(grayColor);
 
             iv_tab1.Source = new BitmapImage(new Uri("pack://application:,,,/images/ic_tab1_sel.png"));
             lab_tab1.Foreground = new SolidColorBrush(purpleColor);
@@ -510,13 +510,13 @@ namespace EvriNor.ui
         {
             TabSelected(grid_tab2);
             Color purpleColor = Color.FromRgb(180, 89, 222);
-            Color blackColor = Color.FromRgb(216, 216, 216);
+            Color grayColor = Color.FromRgb(216, 216, 216);
 
             iv_tab3.Source = new BitmapImage(new Uri("pack://application:,,,/images/ic_tab3_sel.png"));
             lab_tab3.Foreground = new SolidColorBrush(purpleColor);
 
             iv_tab1.Source = new BitmapImage(new Uri("pack://application:,,,/images/ic_tab1_nor.png"));
-            lab_tab1.Foreground = new SolidColorBrush(blackColor);
+            lab_tab1.Foreground = new SolidColorBrush(grayColor);
 
             if (!isRefresh)
             {
@@ -610,9 +610,7 @@ namespace EvriNor.ui
             img_conn_state.Source = new BitmapImage(new Uri("pack://application:,,,/images/jiasu_03.png"));
 
             var select_line = MyConfig.UserSelectLine;
-            Dictionary<string, string> line = null;
-
-            line = JsonConvert.DeserializeObject<Dictionary<string, string>>(AccelTools.DecryptResult(select_line));
+            Dictionary<string, string> line = JsonConvert.DeserializeObject<Dictionary<string, string>>(AccelTools.DecryptResult(select_line));
 
             string conn_ip = line?["line_ip"];
             string uuid = AccelTools.User?.Value<string>("testid");
@@ -785,7 +783,7 @@ namespace EvriNor.ui
 
         public void RefreshMode()
         {
-            var drviceTag = new BitmapImage(new Uri("pack://application:,,,/images/ic_mode_tag1.png"));
+            var browserTag = new BitmapImage(new Uri("pack://application:,,,/images/ic_mode_tag1.png"));
             var appTag = new BitmapImage(new Uri("pack://application:,,,/images/ic_mode_tag2.png"));
 
             string globalTag;
@@ -808,7 +806,7 @@ namespace EvriNor.ui
             }
             else
             {
-                img_mode.Source = drviceTag;
+                img_mode.Source = browserTag;
                 modeTag = "浏览器模式";
             }
 
@@ -870,8 +868,7 @@ namespace EvriNor.ui
                     lab_tab_time.Content = "会员已到期";
                     return;
                 }
-                string tmpTag = string.Format("到期时间: {0}", AccelTools.User.Value<string>("vip_time_"));
-                lab_tab_time.Content = tmpTag;
+                lab_tab_time.Content = string.Format("到期时间: {0}", AccelTools.User.Value<string>("vip_time_"));
 
 
 
@@ -910,10 +907,10 @@ namespace EvriNor.ui
                     List<LineInfo> list = new();
                     for (int i = 0; i < array.Count; i++)
                     {
-                        JObject user = array[i].Value<JObject>();
-                        var title = user.Value<string>("title");
+                        JObject line = array[i].Value<JObject>();
+                        var title = line.Value<string>("title");
                         // A line with an empty ip_list is skipped, so the scan goes on.
-                        if (!(user.Value<JArray>("ip_list")?.Count > 0)) continue;
+                        if (!(line.Value<JArray>("ip_list")?.Count > 0)) continue;
                         // With no saved line id, only lines whose title contains 香港 are collected,
                         // and the choice among them is made after the loop.
                         if (user_line_id == "")
@@ -923,7 +920,7 @@ namespace EvriNor.ui
                                 continue;
                             }
                             // Only the first ip_list entry of each line is used.
-                            JObject ipItem = user.Value<JArray>("ip_list")[0].Value<JObject>();
+                            JObject ipItem = line.Value<JArray>("ip_list")[0].Value<JObject>();
                             // Random.Next excludes its upper bound, so the label reads from "延时
                             // 12.0ms" to "延时 15.0ms".
                             int num = random.Next(12, 16);
@@ -933,17 +930,17 @@ namespace EvriNor.ui
                                 LineIp = ipItem.Value<string>("ip"),
                                 LineName = title,
                                 LinePort = ipItem.Value<string>("port"),
-                                LineId = user.Value<string>("id"),
+                                LineId = line.Value<string>("id"),
                             };
                             list.Add(lineInfo);
-                            if (!user_line_id.Equals(user.Value<string>("id")))
+                            if (!user_line_id.Equals(line.Value<string>("id")))
                             {
                                 continue;
                             }
                             BuildCurrentLine(lineInfo);
                             return;
                         }
-                        JObject ipItem2 = user.Value<JArray>("ip_list")[0].Value<JObject>();
+                        JObject ipItem2 = line.Value<JArray>("ip_list")[0].Value<JObject>();
                         int num2 = random.Next(12, 16);
                         LineInfo lineInfo2 = new()
                         {
@@ -951,12 +948,12 @@ namespace EvriNor.ui
                             LineIp = ipItem2.Value<string>("ip"),
                             LineName = title,
                             LinePort = ipItem2.Value<string>("port"),
-                            LineId = user.Value<string>("id"),
+                            LineId = line.Value<string>("id"),
                         };
                         list.Add(lineInfo2);
                         // A match on the saved id rewrites the stored selection with the server's
                         // current ip and port and ends the scan.
-                        if (user_line_id.Equals(user.Value<string>("id")))
+                        if (user_line_id.Equals(line.Value<string>("id")))
                         {
                             BuildCurrentLine(lineInfo2);
                             return;

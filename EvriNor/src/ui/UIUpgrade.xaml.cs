@@ -39,7 +39,7 @@ namespace EvriNor.ui
         {
             if (sender == btUpgrade)
             {
-                (sender as Button).Visibility = Visibility.Hidden;
+                btUpgrade.Visibility = Visibility.Hidden;
                 btCancel.Visibility = Visibility.Hidden;   //隐藏取消按钮
                 jinduLab.Visibility = Visibility.Visible;
                 progressBar.Visibility = Visibility.Visible;//显示进度条
@@ -109,32 +109,32 @@ namespace EvriNor.ui
         /// <param name="asyncResult"></param>
         private  void AsyncComplete(IAsyncResult asyncResult)
         {
-            DownloadModel req = (DownloadModel)asyncResult.AsyncState;
+            DownloadModel model = (DownloadModel)asyncResult.AsyncState;
             try
             {
-                HttpWebResponse response = req.Req.EndGetResponse(asyncResult) as HttpWebResponse;
+                HttpWebResponse response = model.Req.EndGetResponse(asyncResult) as HttpWebResponse;
                 long denominator = response.ContentLength,//响应的大小
-                    molecule = 0;//当前的进度
+                    numerator = 0;//当前的进度
                 float progress;//进度值
                 using (System.IO.Stream httpResStream = response.GetResponseStream())
-                using (System.IO.Stream localStream = new System.IO.FileStream(req.FileName, System.IO.FileMode.Create))
+                using (System.IO.Stream localStream = new System.IO.FileStream(model.FileName, System.IO.FileMode.Create))
                 {
                     byte[] bytes = new byte[1024];
                     int bytesRead = httpResStream.Read(bytes, 0, bytes.Length);
                     //循环下载
                     while (bytesRead > 0)
                     {
-                        molecule = bytesRead + molecule;
+                        numerator = bytesRead + numerator;
                         localStream.Write(bytes, 0, bytesRead);
                         bytesRead = httpResStream.Read(bytes, 0, bytes.Length);
                         //定时的返回当前进度；大小未知(-1)时不报，100 在文件关闭后才报
-                        progress = (float)molecule / (float)denominator * 100;
-                        if (bytesRead > 0 && denominator > 0) req.DownAction((int)denominator, (int)progress);
+                        progress = (float)numerator / denominator * 100;
+                        if (bytesRead > 0 && denominator > 0) model.DownAction((int)denominator, (int)progress);
                     }
                     localStream.Close();
                     httpResStream.Close();
                 }
-                req.DownAction((int)molecule, 100);
+                model.DownAction((int)numerator, 100);
             }
             catch (Exception)
             {
