@@ -179,9 +179,9 @@ namespace LannoFen.ui {
             try {
                 string configJson = AccelConfig.ReadConfig();
                 JObject jObject = JObject.Parse(AccelTools.DecryptResult(configJson));
-                var o = jObject.Value<JObject>("link");
-                if (o != null) {
-                    Process.Start(new ProcessStartInfo(o.Value<string>("aboutus")) {UseShellExecute = true});
+                var link = jObject.Value<JObject>("link");
+                if (link != null) {
+                    Process.Start(new ProcessStartInfo(link.Value<string>("aboutus")) {UseShellExecute = true});
                 }
             } catch {
             }
@@ -245,9 +245,9 @@ namespace LannoFen.ui {
             try {
                 string configJson = AccelConfig.ReadConfig();
                 JObject jObject = JObject.Parse(AccelTools.DecryptResult(configJson));
-                var o = jObject.Value<JObject>("link");
-                if (o != null) {
-                    var sUrl = o.Value<string>("customer");
+                var link = jObject.Value<JObject>("link");
+                if (link != null) {
+                    var sUrl = link.Value<string>("customer");
                     var sId = AccelTools.User.Value<string>("id");
                     // The parameters are Base64-encoded as one block and appended after '?' with
                     // no parameter name.
@@ -287,9 +287,9 @@ namespace LannoFen.ui {
                 
                 string configJson = AccelConfig.ReadConfig();
                 JObject jObject = JObject.Parse(AccelTools.DecryptResult(configJson));
-                var o = jObject.Value<JObject>("link");
-                if (o != null) {
-                    var sUrl = o.Value<string>("pay");
+                var link = jObject.Value<JObject>("link");
+                if (link != null) {
+                    var sUrl = link.Value<string>("pay");
                     var sToken = AccelTools.User.Value<string>("token");
                     // These replacements keep '=', '+' and '/' out of the query string. For
                     // example a token "ab+/=" is sent as "ab-_@".
@@ -307,41 +307,41 @@ namespace LannoFen.ui {
         private void TabSpeed_Click(object sender, RoutedEventArgs e) {
             TabSelected(grid_tab1);
             
-            ImageBrush brush1 = new ImageBrush {
+            ImageBrush normalBrush = new ImageBrush {
                 ImageSource = new BitmapImage(
                     new Uri("pack://application:,,,/images/ic_tab_my_nor.png"))
             };
             
-            ImageBrush brush2 = new ImageBrush {
+            ImageBrush selectedBrush = new ImageBrush {
                 ImageSource = new BitmapImage(
                     new Uri("pack://application:,,,/images/ic_tab_home_sel.png"))
             };
             // These are the selected (#FD9100) and unselected (#D8D8D8) tab colours used in the
             // XAML.
-            Color color2 = Color.FromRgb(253, 145, 0);
-            Color color1 = Color.FromRgb(216, 216, 216);
-            bt_tab3.Background = brush1;
-            lab_tab3.Foreground = new SolidColorBrush(color1);
-            bt_tab1.Background = brush2;
-            lab_tab1.Foreground = new SolidColorBrush(color2);
+            Color orangeColor = Color.FromRgb(253, 145, 0);
+            Color grayColor = Color.FromRgb(216, 216, 216);
+            bt_tab3.Background = normalBrush;
+            lab_tab3.Foreground = new SolidColorBrush(grayColor);
+            bt_tab1.Background = selectedBrush;
+            lab_tab1.Foreground = new SolidColorBrush(orangeColor);
         }
 
         private void TabMy_Click(object sender, RoutedEventArgs e) {
             TabSelected(grid_tab2);
-            ImageBrush brush1 = new ImageBrush {
+            ImageBrush normalBrush = new ImageBrush {
                 ImageSource = new BitmapImage(
                     new Uri("pack://application:,,,/images/ic_tab_home_nor.png"))
             };
-            ImageBrush brush2 = new ImageBrush {
+            ImageBrush selectedBrush = new ImageBrush {
                 ImageSource = new BitmapImage(
                     new Uri("pack://application:,,,/images/ic_tab_my_sel.png"))
             };
-            Color color2 = Color.FromRgb(253, 145, 0);
-            Color color1 = Color.FromRgb(216, 216, 216);
-            bt_tab1.Background = brush1;
-            lab_tab1.Foreground = new SolidColorBrush(color1);
-            bt_tab3.Background = brush2;
-            lab_tab3.Foreground = new SolidColorBrush(color2);
+            Color orangeColor = Color.FromRgb(253, 145, 0);
+            Color grayColor = Color.FromRgb(216, 216, 216);
+            bt_tab1.Background = normalBrush;
+            lab_tab1.Foreground = new SolidColorBrush(grayColor);
+            bt_tab3.Background = selectedBrush;
+            lab_tab3.Foreground = new SolidColorBrush(orangeColor);
         }
         
         /**
@@ -430,12 +430,11 @@ namespace LannoFen.ui {
             };
             bt_conn.Background = brush;
             string lineJsonConfig = AccelTools.UserSelectLine();
-            Dictionary<string, string> kv = null;
-            kv = JsonConvert.DeserializeObject<Dictionary<string, string>>(
+            Dictionary<string, string> line = JsonConvert.DeserializeObject<Dictionary<string, string>>(
                 AccelTools.DecryptResult(lineJsonConfig));
             // The indexer throws if the line config has no "line_ip" or "line_port" key.
             // ConnClick's catch then resets the button to its disconnected look.
-            string lineIp = kv?["line_ip"];
+            string lineIp = line?["line_ip"];
             string uuid = AccelTools.User?.Value<string>("uuid");
             // A host name is resolved to an address first. If it resolves to nothing, connecting
             // stops here and ConnClick's finally re-enables the button.
@@ -447,7 +446,7 @@ namespace LannoFen.ui {
                     return;
                 }
             }
-            string linePort = kv?["line_port"];
+            string linePort = line?["line_port"];
             if (AccelTools.IsGlobal()) {
                 // The format arguments are positional: {0} is the line IP, {1} the user's uuid and
                 // {2} the port. Both templates must use the same placeholders.
@@ -510,11 +509,11 @@ namespace LannoFen.ui {
             img_conn_state.Source = new BitmapImage(new Uri("pack://application:,,,/images/ic_conn_state2.png"));
             lab_conn_state.Content = "已连接";
             this.bt_conn.IsEnabled = true;
-            ImageBrush brush2 = new ImageBrush {
+            ImageBrush connectedBrush = new ImageBrush {
                 ImageSource = new BitmapImage(
                     new Uri("pack://application:,,,/images/ico_lianjiebg3.png"))
             };
-            bt_conn.Background = brush2;
+            bt_conn.Background = connectedBrush;
             proxyState = true;
         }
 
@@ -568,12 +567,12 @@ namespace LannoFen.ui {
                 String configJson = AccelConfig.ReadConfig();
                 if (configJson != null && configJson.Length > 0) {
                     JObject jObject = JObject.Parse(AccelTools.DecryptResult(configJson));
-                    var obj = jObject.Value<JObject>("config");
+                    var cfg = jObject.Value<JObject>("config");
                     // The default interval is 3 min = 180000 ms, also when config has no
                     // user_info_interval. The config gives seconds, so 60 becomes 60000 ms.
                     var interval = 3 * 60 * 1000;
-                    if (obj != null) {
-                        interval = obj.Value<int?>("user_info_interval") * 1000 ?? interval;
+                    if (cfg != null) {
+                        interval = cfg.Value<int?>("user_info_interval") * 1000 ?? interval;
                     }
 
                     // Timer.Interval must be greater than zero. A configured value of 0 or less
@@ -612,9 +611,9 @@ namespace LannoFen.ui {
             String lineJsonConfig = AccelTools.UserSelectLine();
             if (!string.IsNullOrEmpty(lineJsonConfig)) {
                 try {
-                    Dictionary<string, string> kv =
+                    Dictionary<string, string> line =
                         JsonConvert.DeserializeObject<Dictionary<string, string>>(AccelTools.DecryptResult(lineJsonConfig));
-                    lab_line.Content = kv?["line_name"];
+                    lab_line.Content = line?["line_name"];
                 }
                 catch {
                     //ignore
@@ -623,8 +622,8 @@ namespace LannoFen.ui {
         }
 
         public void RefreshMode() {
-            BitmapImage i1 = new BitmapImage(new Uri("pack://application:,,,/images/ic_mode_tag1.png"));
-            BitmapImage i2 = new BitmapImage(new Uri("pack://application:,,,/images/ic_mode_tag2.png"));
+            BitmapImage browserTag = new BitmapImage(new Uri("pack://application:,,,/images/ic_mode_tag1.png"));
+            BitmapImage appTag = new BitmapImage(new Uri("pack://application:,,,/images/ic_mode_tag2.png"));
             String modeAccelerate;
             if (AccelTools.IsGlobal()) {
                 modeAccelerate = "全部加速";
@@ -635,11 +634,11 @@ namespace LannoFen.ui {
 
             String modeDisplay;
             if (AccelTools.IsDriver()) {
-                img_mode.Source = i2;
+                img_mode.Source = appTag;
                 modeDisplay = "应用模式";
             }
             else {
-                img_mode.Source = i1;
+                img_mode.Source = browserTag;
                 modeDisplay = "浏览器模式";
             }
 
@@ -662,14 +661,14 @@ namespace LannoFen.ui {
                     bt_my_receive.Content = "领取免费时长";
                 }
 
-                string u = AccelTools.User.Value<string>("username");
+                string userName = AccelTools.User.Value<string>("username");
                 // A username that is not a valid phone number marks a temporary account. Such
                 // accounts get the bind button instead of the password button.
-                if (AccelTools.IsValidChinesePhoneNumber(u)) {
+                if (AccelTools.IsValidChinesePhoneNumber(userName)) {
                     gridBind.Visibility = Visibility.Collapsed; //绑定
                     gridPassword.Visibility = Visibility.Visible;
-                    int isComment = AccelTools.User.Value<int>("comment");
-                    lab_account.Content = u + (isComment == 0 ? "" : "（已绑定邀请码）");
+                    int comment = AccelTools.User.Value<int>("comment");
+                    lab_account.Content = userName + (comment == 0 ? "" : "（已绑定邀请码）");
                     ImageBrush brush = new ImageBrush {
                         ImageSource = new BitmapImage(new Uri("pack://application:,,,/images/ic_eye_hide.png"))
                     };
