@@ -46,11 +46,11 @@ public class GetUrl
         this.mVersion = version;
         this.callBack = callback;
 
-        var d = GetUrl.BaseParams();
+        var d = BaseParams();
         d.Add("brand_id", mBrand);
         d.Add("channel", mChannel);
         d.Add("version", mVersion);
-        this.reqParams = Newtonsoft.Json.JsonConvert.SerializeObject(d);
+        this.reqParams = JsonConvert.SerializeObject(d);
     }
 
     public void HostAsyncRequest(int hostIndex = 0)
@@ -118,7 +118,7 @@ public class GetUrl
             var responsePayload = httpResponse.Content.ReadAsStringAsync().Result;
 
             var resultText = AccelTools.DecryptResult(responsePayload);
-            var resultDic = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, dynamic>>(resultText);
+            var resultDic = JsonConvert.DeserializeObject<Dictionary<string, dynamic>>(resultText);
             if (Convert.ToInt32(resultDic["code"]) == 0)
             {
                 if (resultDic.ContainsKey("data"))
@@ -201,7 +201,7 @@ public class GetUrl
             var responsePayload = httpResponse.Content.ReadAsStringAsync().Result;
 
             var resultText = AccelTools.DecryptResult(responsePayload);
-            var resultDic = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, dynamic>>(resultText);
+            var resultDic = JsonConvert.DeserializeObject<Dictionary<string, dynamic>>(resultText);
             if (Convert.ToInt32(resultDic["code"]) == 0)
             {
                 if (resultDic.ContainsKey("data"))
@@ -250,7 +250,7 @@ public class GetUrl
             {
                 var jObject = JObject.Parse(AccelTools.DecryptResult(localConfig));
                 var jData = jObject.Value<JObject>(this.mKey);
-                if ((jData) != null)
+                if (jData != null)
                 {
                     urlArr = jData.Value<string>("url").Split(',');
                     if (jData.ContainsKey("timeout"))
@@ -299,7 +299,7 @@ public class GetUrl
 
             for (int i = 0; i < txtArr.Count; i++)
             {
-                var ips = txtArr[i].ToString();
+                var ips = txtArr[i];
                 if (ips.Contains("127.0.0.1") || ips.Contains("0.0.0.0"))
                 {
                     continue;

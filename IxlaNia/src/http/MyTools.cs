@@ -29,8 +29,8 @@ namespace IxlaNia.http
             registryKey.DeleteValue("AutoConfigURL", false);
             // The change notice is sent first and the refresh second, so open sessions pick up the
             // new values.
-            InternetSetOption(IntPtr.Zero, MyTools.INTERNET_OPTION_SETTINGS_CHANGED, IntPtr.Zero, 0);
-            InternetSetOption(IntPtr.Zero, MyTools.INTERNET_OPTION_REFRESH, IntPtr.Zero, 0);
+            InternetSetOption(IntPtr.Zero, INTERNET_OPTION_SETTINGS_CHANGED, IntPtr.Zero, 0);
+            InternetSetOption(IntPtr.Zero, INTERNET_OPTION_REFRESH, IntPtr.Zero, 0);
         }
 
         public static void UpdateSystemProxy()
@@ -47,8 +47,8 @@ namespace IxlaNia.http
             registryKey.SetValue("ProxyServer", ProxyServer);
             registryKey.SetValue("ProxyOverride", NoProxy);
             registryKey.DeleteValue("AutoConfigURL", false);
-            InternetSetOption(IntPtr.Zero, MyTools.INTERNET_OPTION_SETTINGS_CHANGED, IntPtr.Zero, 0);
-            InternetSetOption(IntPtr.Zero, MyTools.INTERNET_OPTION_REFRESH, IntPtr.Zero, 0);
+            InternetSetOption(IntPtr.Zero, INTERNET_OPTION_SETTINGS_CHANGED, IntPtr.Zero, 0);
+            InternetSetOption(IntPtr.Zero, INTERNET_OPTION_REFRESH, IntPtr.Zero, 0);
         }
     }
 }
