@@ -129,8 +129,8 @@ namespace EvriNor.tools
                 Stop();
             }
             // Any return other than 1 counts as a failure and is logged as the error code.
-            int i = StartVPN(config, vmessUrl);
-            isConnected = i == 1;
+            int code = StartVPN(config, vmessUrl);
+            isConnected = code == 1;
             if (isConnected)
             {
                 if(isDriver)
@@ -144,7 +144,7 @@ namespace EvriNor.tools
             }
             else
             {
-                LogHelper.WriteLog("加速器启动失败 错误代码:" + i);
+                LogHelper.WriteLog("加速器启动失败 错误代码:" + code);
             }
         }
 
