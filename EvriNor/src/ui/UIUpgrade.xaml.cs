@@ -6,7 +6,6 @@ namespace EvriNor.ui
     using System.IO;
     using System.Net;
     using System.Windows;
-    using System.Windows.Controls;
     using IxlaNia;
     using IxlaNia.http;
 
